@@ -157,6 +157,25 @@ namespace PagecraftHost {
                     var action = Str(Body(text), "action");
                     _form.Invoke(new Action(() => _form.WindowAction(action)));
                     return Json(200, new Dictionary<string, object> { { "ok", true } });
+                case "POST /api/open-files":
+                    var filesBody = Body(text);
+                    return Json(200, _form.Invoke(new Func<object>(() => Dialogs.OpenFiles(filesBody))));
+                case "POST /api/pick-dir":
+                    return Json(200, new Dictionary<string, object> { { "path", _form.Invoke(new Func<string>(Dialogs.PickDir)) } });
+                case "POST /api/save-file":
+                    var save = Body(text);
+                    var data = Convert.FromBase64String(Str(save, "data") ?? "");
+                    return Json(200, _form.Invoke(new Func<object>(() =>
+                        Dialogs.SaveFile(Str(save, "name"), Str(save, "ext"), Str(save, "filter"), Str(save, "title"), data, Str(save, "dir")))));
+                case "GET /api/settings":
+                    return new Resp(200, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(JsonStore.Read("settings.json", "{}")));
+                case "POST /api/settings":
+                    JsonStore.Write("settings.json", text);
+                    return Json(200, new Dictionary<string, object> { { "ok", true } });
+                case "GET /api/setting":
+                    return Json(200, new Dictionary<string, object> { { "key", query["key"] }, { "value", Dialogs.Setting(query["key"]) } });
+                case "GET /api/save-diagnostics":
+                    return Json(200, Dialogs.SaveDiagnostics());
             }
             var file = Path.Combine(WebDir, HttpUtility.UrlDecode(path).TrimStart('/'));
             if (method == "GET" && File.Exists(file)) return new Resp(200, MimeMapping.GetMimeMapping(file), File.ReadAllBytes(file));
