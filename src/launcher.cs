@@ -176,6 +176,17 @@ namespace PagecraftHost {
                     return Json(200, new Dictionary<string, object> { { "key", query["key"] }, { "value", Dialogs.Setting(query["key"]) } });
                 case "GET /api/save-diagnostics":
                     return Json(200, Dialogs.SaveDiagnostics());
+                case "POST /api/print":
+                    _form.ShowPrintDialog(Str(Body(text), "html"));
+                    return Json(200, new Dictionary<string, object> { { "ok", true } });
+                case "POST /api/pdf":
+                    // PrintHtml / PrintUrl 自行切换到 UI 线程
+                    var pdf = Body(text);
+                    var url = Str(pdf, "url");
+                    var bytes = string.IsNullOrEmpty(url)
+                        ? _form.PrintHtml(Str(pdf, "html"), Str(pdf, "pageSize"), Flag(pdf, "landscape"), Flag(pdf, "background"))
+                        : _form.PrintUrl(url, Str(pdf, "pageSize"), Flag(pdf, "landscape"));
+                    return new Resp(200, "application/pdf", bytes);
             }
             var file = Path.Combine(WebDir, HttpUtility.UrlDecode(path).TrimStart('/'));
             if (method == "GET" && File.Exists(file)) return new Resp(200, MimeMapping.GetMimeMapping(file), File.ReadAllBytes(file));
@@ -189,6 +200,11 @@ namespace PagecraftHost {
         static string Str(Dictionary<string, object> d, string key) {
             object v;
             return d.TryGetValue(key, out v) && v != null ? v.ToString() : null;
+        }
+
+        static bool Flag(Dictionary<string, object> d, string key) {
+            object v;
+            return d.TryGetValue(key, out v) && true.Equals(v);
         }
 
         Resp Json(int status, object value) {
