@@ -9,7 +9,8 @@ using Xunit;
 
 namespace PagecraftHost.Tests
 {
-    public class FilesTests : IClassFixture<Host>
+    [Collection("host")]
+    public class FilesTests
     {
         static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
         static readonly string SettingsFile = Path.Combine(Bootstrap.DataDir, "settings.json");

@@ -8,10 +8,13 @@ using System.Windows.Forms;
 using PagecraftHost;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace PagecraftHost.Tests
 {
+    // one Host for every test class: Mono posts all async continuations to the UI thread
+    // that made the first control, so that thread must live for the whole run.
+    [CollectionDefinition("host")]
+    public class HostCollection : ICollectionFixture<Host> { }
+
     // the real ShellForm on its own UI thread, as Program.Main runs it, and HTTP calls to its LocalServer.
     public sealed class Host : IDisposable
     {

@@ -4,7 +4,8 @@ using Xunit;
 
 namespace PagecraftHost.Tests
 {
-    public class HostTests : IClassFixture<Host>
+    [Collection("host")]
+    public class HostTests
     {
         readonly Host _host;
         public HostTests(Host host) { _host = host; }

@@ -7,7 +7,8 @@ using Xunit;
 
 namespace PagecraftHost.Tests
 {
-    public class PrintTests : IClassFixture<Host>
+    [Collection("host")]
+    public class PrintTests
     {
         readonly Host _host;
         public PrintTests(Host host) { _host = host; }
