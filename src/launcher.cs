@@ -98,6 +98,7 @@ namespace PagecraftHost {
     // 本机回环 HTTP 服务：页面文件与 /api/* 接口，每个连接一个请求
     internal sealed class LocalServer {
         static readonly string WebDir = Path.Combine(Bootstrap.AppDir, "web");
+        static readonly Dictionary<string, object> Ok = new Dictionary<string, object> { { "ok", true } };
         readonly ShellForm _form;
         readonly int _port;
         readonly JavaScriptSerializer _json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
@@ -126,8 +127,7 @@ namespace PagecraftHost {
                 using (client)
                 using (var stream = new BufferedStream(client.GetStream())) {
                     var head = new StringBuilder();
-                    int b;
-                    while (!head.ToString().EndsWith("\r\n\r\n") && (b = stream.ReadByte()) >= 0) head.Append((char)b);
+                    for (int b; (head.Length < 4 || head.ToString(head.Length - 4, 4) != "\r\n\r\n") && (b = stream.ReadByte()) >= 0; ) head.Append((char)b);
                     var lines = head.ToString().Split(new[] { "\r\n" }, StringSplitOptions.None);
                     var first = lines[0].Split(' ');
                     if (first.Length < 2) return;
@@ -154,9 +154,9 @@ namespace PagecraftHost {
                 case "GET /api/info":
                     return Json(200, new Dictionary<string, object> { { "runtime", _form.RuntimeVersion }, { "dataDir", Bootstrap.DataDir } });
                 case "POST /api/window":
-                    var action = Str(Body(text), "action");
+                    var action = Dialogs.GetString(Body(text), "action", null);
                     _form.Invoke(new Action(() => _form.WindowAction(action)));
-                    return Json(200, new Dictionary<string, object> { { "ok", true } });
+                    return Json(200, Ok);
                 case "POST /api/open-files":
                     var filesBody = Body(text);
                     return Json(200, _form.Invoke(new Func<object>(() => Dialogs.OpenFiles(filesBody))));
@@ -164,28 +164,29 @@ namespace PagecraftHost {
                     return Json(200, new Dictionary<string, object> { { "path", _form.Invoke(new Func<string>(Dialogs.PickDir)) } });
                 case "POST /api/save-file":
                     var save = Body(text);
-                    var data = Convert.FromBase64String(Str(save, "data") ?? "");
+                    var data = Convert.FromBase64String(Dialogs.GetString(save, "data", ""));
                     return Json(200, _form.Invoke(new Func<object>(() =>
-                        Dialogs.SaveFile(Str(save, "name"), Str(save, "ext"), Str(save, "filter"), Str(save, "title"), data, Str(save, "dir")))));
+                        Dialogs.SaveFile(Dialogs.GetString(save, "name", null), Dialogs.GetString(save, "ext", null), Dialogs.GetString(save, "filter", null),
+                            Dialogs.GetString(save, "title", null), data, Dialogs.GetString(save, "dir", null)))));
                 case "GET /api/settings":
                     return new Resp(200, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(JsonStore.Read("settings.json", "{}")));
                 case "POST /api/settings":
                     JsonStore.Write("settings.json", text);
-                    return Json(200, new Dictionary<string, object> { { "ok", true } });
+                    return Json(200, Ok);
                 case "GET /api/setting":
                     return Json(200, new Dictionary<string, object> { { "key", query["key"] }, { "value", Dialogs.Setting(query["key"]) } });
                 case "GET /api/save-diagnostics":
                     return Json(200, Dialogs.SaveDiagnostics());
                 case "POST /api/print":
-                    _form.ShowPrintDialog(Str(Body(text), "html"));
-                    return Json(200, new Dictionary<string, object> { { "ok", true } });
+                    _form.ShowPrintDialog(Dialogs.GetString(Body(text), "html", null));
+                    return Json(200, Ok);
                 case "POST /api/pdf":
                     // PrintHtml / PrintUrl 自行切换到 UI 线程
                     var pdf = Body(text);
-                    var url = Str(pdf, "url");
+                    var url = Dialogs.GetString(pdf, "url", null);
                     var bytes = string.IsNullOrEmpty(url)
-                        ? _form.PrintHtml(Str(pdf, "html"), Str(pdf, "pageSize"), Flag(pdf, "landscape"), Flag(pdf, "background"))
-                        : _form.PrintUrl(url, Str(pdf, "pageSize"), Flag(pdf, "landscape"));
+                        ? _form.PrintHtml(Dialogs.GetString(pdf, "html", null), Dialogs.GetString(pdf, "pageSize", null), Dialogs.GetBool(pdf, "landscape"), Dialogs.GetBool(pdf, "background"))
+                        : _form.PrintUrl(url, Dialogs.GetString(pdf, "pageSize", null), Dialogs.GetBool(pdf, "landscape"));
                     return new Resp(200, "application/pdf", bytes);
             }
             var file = Path.Combine(WebDir, HttpUtility.UrlDecode(path).TrimStart('/'));
@@ -195,16 +196,6 @@ namespace PagecraftHost {
 
         Dictionary<string, object> Body(string text) {
             return _json.DeserializeObject(text) as Dictionary<string, object> ?? new Dictionary<string, object>();
-        }
-
-        static string Str(Dictionary<string, object> d, string key) {
-            object v;
-            return d.TryGetValue(key, out v) && v != null ? v.ToString() : null;
-        }
-
-        static bool Flag(Dictionary<string, object> d, string key) {
-            object v;
-            return d.TryGetValue(key, out v) && true.Equals(v);
         }
 
         Resp Json(int status, object value) {

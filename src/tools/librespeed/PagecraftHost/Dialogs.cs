@@ -442,14 +442,14 @@ namespace PagecraftHost
             return sb.ToString();
         }
 
-        private static string GetString(Dictionary<string, object> d, string key, string fallback)
+        internal static string GetString(Dictionary<string, object> d, string key, string fallback)
         {
             object v;
             if (d == null || !d.TryGetValue(key, out v) || v == null) return fallback;
             return v.ToString();
         }
 
-        private static bool GetBool(Dictionary<string, object> d, string key)
+        internal static bool GetBool(Dictionary<string, object> d, string key)
         {
             object v;
             if (d == null || !d.TryGetValue(key, out v) || v == null) return false;
