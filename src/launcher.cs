@@ -97,7 +97,7 @@ namespace PagecraftHost {
 
     // 本机回环 HTTP 服务：页面文件与 /api/* 接口，每个连接一个请求
     internal sealed class LocalServer {
-        static readonly string WebDir = Path.Combine(Bootstrap.AppDir, "web");
+        static readonly string WebDir = Path.GetFullPath(Path.Combine(Bootstrap.AppDir, "web")) + Path.DirectorySeparatorChar;
         static readonly Dictionary<string, object> Ok = new Dictionary<string, object> { { "ok", true } };
         readonly ShellForm _form;
         readonly int _port;
@@ -189,8 +189,8 @@ namespace PagecraftHost {
                         : _form.PrintUrl(url, Dialogs.GetString(pdf, "pageSize", null), Dialogs.GetBool(pdf, "landscape"));
                     return new Resp(200, "application/pdf", bytes);
             }
-            var file = Path.Combine(WebDir, HttpUtility.UrlDecode(path).TrimStart('/'));
-            if (method == "GET" && File.Exists(file)) return new Resp(200, MimeMapping.GetMimeMapping(file), File.ReadAllBytes(file));
+            var file = Path.GetFullPath(Path.Combine(WebDir, HttpUtility.UrlDecode(path).TrimStart('/')));
+            if (method == "GET" && file.StartsWith(WebDir, StringComparison.Ordinal) && File.Exists(file)) return new Resp(200, MimeMapping.GetMimeMapping(file), File.ReadAllBytes(file));
             return Json(404, new Dictionary<string, object> { { "error", "not found" } });
         }
 

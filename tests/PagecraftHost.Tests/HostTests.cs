@@ -21,6 +21,7 @@ namespace PagecraftHost.Tests
         public void UnknownPathIs404AndHandlerFailureIs500()
         {
             Assert.Contains("\"error\"", _host.Call("GET", "/nope.html", null, 404));
+            Assert.Contains("\"error\"", _host.Call("GET", "/..%2FPagecraftHost.exe", null, 404));
             Assert.Contains("\"error\"", _host.Call("POST", "/api/window", "{bad", 500));
         }
 
