@@ -278,7 +278,7 @@ namespace PagecraftHost
                 { "dataDir", Bootstrap.DataDir },
                 { "saveDir", settingsDir },
                 { "lastSaveDir", lastDir },
-                { "checked", (object)check }
+                { "checked", check }
             };
         }
 

@@ -97,14 +97,14 @@ namespace PagecraftHost
                         try
                         {
                             string dir = Dialogs.DownloadDir();
-                            System.IO.Directory.CreateDirectory(dir);
-                            string name = System.IO.Path.GetFileName(dlArgs.ResultFilePath);
+                            Directory.CreateDirectory(dir);
+                            string name = Path.GetFileName(dlArgs.ResultFilePath);
                             if (string.IsNullOrEmpty(name)) name = "pagecraft-download";
-                            string path = System.IO.Path.Combine(dir, name);
+                            string path = Path.Combine(dir, name);
                             int n = 1;
-                            while (System.IO.File.Exists(path))
+                            while (File.Exists(path))
                             {
-                                path = System.IO.Path.Combine(dir, System.IO.Path.GetFileNameWithoutExtension(name) + " (" + n + ")" + System.IO.Path.GetExtension(name));
+                                path = Path.Combine(dir, Path.GetFileNameWithoutExtension(name) + " (" + n + ")" + Path.GetExtension(name));
                                 n++;
                             }
                             dlArgs.ResultFilePath = path;
@@ -359,8 +359,8 @@ namespace PagecraftHost
             holder.FormBorderStyle = FormBorderStyle.None;
             holder.ShowInTaskbar = false;
             holder.StartPosition = FormStartPosition.Manual;
-            holder.Location = new System.Drawing.Point(-32000, -32000);
-            holder.Size = new System.Drawing.Size(1280, 1600);
+            holder.Location = new Point(-32000, -32000);
+            holder.Size = new Size(1280, 1600);
             var view = new WebView2();
             view.Dock = DockStyle.Fill;
             holder.Controls.Add(view);
