@@ -80,11 +80,11 @@ namespace PagecraftHost
                 core.Settings.AreDevToolsEnabled = true;
                 core.Settings.IsZoomControlEnabled = false;
                 core.Settings.AreBrowserAcceleratorKeysEnabled = true;
-                core.PermissionRequested += (s4, e4) =>
+                core.PermissionRequested += (permSender, permArgs) =>
                 {
-                    if (e4.PermissionKind == CoreWebView2PermissionKind.Camera ||
-                        e4.PermissionKind == CoreWebView2PermissionKind.Microphone)
-                        e4.State = CoreWebView2PermissionState.Allow;
+                    if (permArgs.PermissionKind == CoreWebView2PermissionKind.Camera ||
+                        permArgs.PermissionKind == CoreWebView2PermissionKind.Microphone)
+                        permArgs.State = CoreWebView2PermissionState.Allow;
                 };
                 core.WebMessageReceived += OnWebMessage;
 
