@@ -324,11 +324,11 @@ namespace PagecraftHost
                 try
                 {
                     Directory.CreateDirectory(forcedDir);
-                    var p0 = UniquePath(Path.Combine(forcedDir, SanitizeName(defaultName)));
-                    File.WriteAllBytes(p0, data);
-                    LogSave("forced ok " + p0);
+                    var forcedPath = UniquePath(Path.Combine(forcedDir, SanitizeName(defaultName)));
+                    File.WriteAllBytes(forcedPath, data);
+                    LogSave("forced ok " + forcedPath);
                     RememberDir(forcedDir);
-                    return new Dictionary<string, object> { { "saved", true }, { "path", p0 }, { "name", Path.GetFileName(p0) }, { "size", data.Length }, { "fallback", false } };
+                    return new Dictionary<string, object> { { "saved", true }, { "path", forcedPath }, { "name", Path.GetFileName(forcedPath) }, { "size", data.Length }, { "fallback", false } };
                 }
                 catch (Exception fe)
                 {
